@@ -1,30 +1,23 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.Contracts;
 using System.IO;
 using System.IO.Compression;
-using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Management;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
-using System.CodeDom;
-using System.CodeDom.Compiler;
-using System.ComponentModel;
 using System.Globalization;
-using WinForms = System.Windows.Forms;
 
 static class KeyStageSync {
   static readonly JavaScriptSerializer JSON = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-  static readonly bool ES = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es";
+  static readonly bool ES = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "es";
   static readonly string HOME = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
   static readonly string DESKTOP = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
   static readonly string DOCS = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
