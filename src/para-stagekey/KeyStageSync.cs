@@ -97,8 +97,7 @@ static class KeyStageSync {
       case "reveal": { string p = Str(a, "path"); if (p != null) { if (File.Exists(p)) Process.Start("explorer.exe", "/select,\"" + p + "\""); else if (Directory.Exists(p)) Process.Start("explorer.exe", "\"" + p + "\""); } return D("ok", true); }
       case "scan": {
         double since = 0; object o; if (a.TryGetValue("since", out o) && o != null) since = Convert.ToDouble(o, CultureInfo.InvariantCulture);
-        string hint = Str(a, "dir");
-        return Scan(since, hint); }
+        return Scan(since, Str(a, "dir")); }
       case "pickFolder": return PickFolder(Str(a, "kind") ?? "");
       case "install": return Install(a);
       case "zip": return Zip(Str(a, "path"));
