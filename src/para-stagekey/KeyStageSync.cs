@@ -151,13 +151,13 @@ static class KeyStageSync {
     };
     foreach (string r in roots) if (Directory.Exists(r)) walk(r, 1);
     var res = new Dictionary<string, object>();
-    var L = lists.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
-    if (L != null) { int sp = L.Name.IndexOf(" Program", StringComparison.OrdinalIgnoreCase); res["list"] = D("path", L.FullName, "name", L.Name, "model", sp > 0 ? L.Name.Substring(0, sp) : "Nord", "size", L.Length); }
+    var newest = lists.OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
+    if (newest != null) { int sp = newest.Name.IndexOf(" Program", StringComparison.OrdinalIgnoreCase); res["list"] = D("path", newest.FullName, "name", newest.Name, "model", sp > 0 ? newest.Name.Substring(0, sp) : "Nord", "size", newest.Length); }
     if (progDirs.Count > 0) {
       var top = progDirs.OrderByDescending(p => p.Value).First();            // la carpeta con más programas
-      string[] k = top.Key.Split('|'); string dir2 = k[0], ext = k[1];
-      var files = new DirectoryInfo(dir2).GetFiles("*." + ext).Where(f => f.Extension.Equals("." + ext, StringComparison.OrdinalIgnoreCase)).ToList();
-      res["progs"] = D("dir", dir2, "count", files.Count, "ext", ext, "model", PROG_EXT[ext], "size", files.Sum(f => f.Length));
+      string[] k = top.Key.Split('|'); string progDir = k[0], ext = k[1];
+      var files = new DirectoryInfo(progDir).GetFiles("*." + ext).Where(f => f.Extension.Equals("." + ext, StringComparison.OrdinalIgnoreCase)).ToList();
+      res["progs"] = D("dir", progDir, "count", files.Count, "ext", ext, "model", PROG_EXT[ext], "size", files.Sum(f => f.Length));
     }
     return res;
   }
